@@ -31,7 +31,7 @@ namespace VanillaChestItemCategory
             Log = Logger; Enabled = Config.Bind("General", "Enabled", true, "Enable storage item filters on this peer."); ShowFilterButton = Config.Bind("Interface", "ShowFilterButton", true, "Show the filter button for supported storage."); FilterRadiusIntegrationEnabled=Config.Bind("Compatibility", "FilterRadiusIntegrationEnabled", true, "Enable destination priorities and empty filtered chests in supported nearby sorters. Admission remains enforced."); ShowUndiscoveredItems = Config.Bind("Interface", "ShowUndiscoveredItems", false, "Show undiscovered inventory items. Does not reveal internal objects."); BlockManualInvalidItems=Config.Bind("Compatibility", "BlockManualInvalidItems", true, "Reject incompatible manual drops. Disable only for a conflicting inventory UI. Automatic admission stays enabled.");
             UiTheme.Load(); harmony=new Harmony(Guid); harmony.PatchAll(typeof(Plugin).Assembly); Logger.LogInfo("ChestItemFilter 1.0.0 loaded. Install on all participating peers and server.");
         }
-        void LateUpdate() => StorageFilterUi.Tick(); void OnDestroy() { StorageFilterUi.Dispose(); StorageFilterPersistence.Dispose(); harmony?.UnpatchSelf(); }
+        void LateUpdate() { StorageFilterUi.Tick(); HudHoverFilterIcon.Flush(); } void OnDestroy() { StorageFilterUi.Dispose(); HudHoverFilterIcon.Dispose(); StorageFilterPersistence.Dispose(); harmony?.UnpatchSelf(); }
     }
     public sealed class StorageFilter
     {
@@ -81,6 +81,11 @@ namespace VanillaChestItemCategory
             switch(type){case "Material":return"materials";case "Consumable":case "Fish":return"food";case "Tool":case "Torch":return"tools";case "Misc":case "Trophy":return"other";default:return"equipment";}
         }
         public static bool Matches(string id,string name,string category,string selectedCategory,string search)=>(selectedCategory=="all"||category==selectedCategory)&&(string.IsNullOrWhiteSpace(search)||id.IndexOf(search.Trim(),StringComparison.OrdinalIgnoreCase)>=0||name.IndexOf(search.Trim(),StringComparison.OrdinalIgnoreCase)>=0);
+        /// <summary>
+        /// False for an item whose name did not localize: blank, unchanged from its shared name, or
+        /// still holding a $ token.
+        /// </summary>
+        public static bool PlayerFacing(string id,string sharedName,string localizedName)=>!string.IsNullOrWhiteSpace(localizedName)&&localizedName!=sharedName&&localizedName.IndexOf('$')<0;
     }
     public static class StorageFilterCore
     {
