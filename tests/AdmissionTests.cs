@@ -180,11 +180,8 @@ public class TransferRequestTests : PluginTest
     public void RequestsFromAPlayerWithoutAccessAreAnsweredFalse()
     {
         Container personal = Chest("piece_chest_private", creator: 300);
-        ZDO zdo = personal.GetComponent<ZNetView>().GetZDO();
-        zdo.Set("StorageFilter.Version", 2);
-        zdo.Set("StorageFilter.Items", "Wood");
-        zdo.Set("StorageFilter.Enabled", true);
-        zdo.SetOwner(owner);
+        Store(personal, "Wood");
+        personal.GetComponent<ZNetView>().GetZDO().SetOwner(owner);
         personal.GetComponent<ZNetView>().InvokeRPC(owner, "RPC_RequestOpen", 100L);
         Assert.False(InventoryGui.IsVisible());
         Assert.Equal("Someone else is using this", LastMessage);

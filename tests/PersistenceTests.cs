@@ -132,8 +132,7 @@ public class PersistenceTests : PluginTest
         Assert.False(StorageFilterCore.SetFilter(chest, new[] { "Wood", "BeardNone" }));
         Assert.False(StorageFilterCore.SetFilter(chest, new[] { "Gone" }));
         Assert.Equal((chest, false, ZNet.GetUID()), completed[^1]);
-        Zdo(chest).Set("StorageFilter.Version", 2);
-        Zdo(chest).Set("StorageFilter.Items", "Gone");
+        Store(chest, "Gone");
         Assert.True(StorageFilterCore.SetFilter(chest, new[] { "Gone", "Wood" }));
         Assert.False(StorageFilterCore.SetFilter(chest, new[] { "Wood", " Stone" }));
     }

@@ -40,6 +40,15 @@ public abstract class PluginTest : IDisposable
         ZNet.Run(owner, () => Assert.True(StorageFilterCore.SetFilter(chest, ids)));
     }
 
+    /// <summary>Writes a filter straight into the chest's ZDO, as another peer stored it.</summary>
+    protected static void Store(Container chest, string items)
+    {
+        ZDO zdo = chest.GetComponent<ZNetView>().GetZDO();
+        zdo.Set("StorageFilter.Version", 2);
+        zdo.Set("StorageFilter.Items", items);
+        zdo.Set("StorageFilter.Enabled", true);
+    }
+
     protected static void KnowAll(Player player)
     {
         foreach (GameObject prefab in ObjectDB.instance.m_items) player.m_knownMaterial.Add(prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
