@@ -47,7 +47,7 @@ public class Container : MonoBehaviour, Hoverable
 {
     public enum PrivacySetting { Private, Public }
     public string m_name = "Container";
-    public int m_width = 5, m_height = 2;
+    public int m_width = 8, m_height = 4;
     public bool m_checkGuardStone = true;
     public PrivacySetting m_privacy = PrivacySetting.Public;
     private ZNetView m_nview;
