@@ -43,13 +43,19 @@ public class HoverIconTests : PluginTest
 {
     private static Image Icon => Hud.instance.m_hoverName.transform.Find("ChestItemFilter_HoverIcon")?.GetComponent<Image>();
 
-    [Fact]
-    public void TheFunnelSitsLeftOfTheFilterLineWhileAFilteredChestIsHovered()
+    private Container HoverFilteredChest()
     {
         Container chest = Chest();
         Filter(chest, "Wood");
         Player.m_hovering = chest.gameObject;
         Frame.Run(2);
+        return chest;
+    }
+
+    [Fact]
+    public void TheFunnelSitsLeftOfTheFilterLineWhileAFilteredChestIsHovered()
+    {
+        HoverFilteredChest();
         Assert.True(Icon.gameObject.activeSelf);
         TMP_Text label = Hud.instance.m_hoverName;
         TMP_CharacterInfo first = label.textInfo.characterInfo.First(c => c.index == label.text.IndexOf("Filter") && c.isVisible);
@@ -71,10 +77,7 @@ public class HoverIconTests : PluginTest
     [Fact]
     public void TheFunnelHidesWhenThePlayerLooksAwayOrTheChestHasNoFilter()
     {
-        Container chest = Chest();
-        Filter(chest, "Wood");
-        Player.m_hovering = chest.gameObject;
-        Frame.Run(2);
+        Container chest = HoverFilteredChest();
         Player.m_hovering = null;
         Frame.Run();
         Assert.False(Icon.gameObject.activeSelf);
@@ -89,10 +92,7 @@ public class HoverIconTests : PluginTest
     [Fact]
     public void UnloadingDestroysTheIconAndItsSprite()
     {
-        Container chest = Chest();
-        Filter(chest, "Wood");
-        Player.m_hovering = chest.gameObject;
-        Frame.Run(2);
+        HoverFilteredChest();
         Image icon = Icon;
         Sprite sprite = icon.sprite;
         Object.Destroy(Plugin.gameObject);

@@ -186,10 +186,7 @@ public class Inventory
         return moved;
     }
 
-    /// <summary>One line per item: prefab, stack, x, y.</summary>
-    public string Save() => string.Join("\n", m_inventory.Where(item => item.m_dropPrefab).Select(item => string.Join(",", item.m_dropPrefab.name, item.m_stack, item.m_gridPos.x, item.m_gridPos.y)));
-
-    /// <summary>Replaces the contents with saved ones, each added through AddItem.</summary>
+    /// <summary>Replaces the contents with saved ones (a line per item: prefab, stack, x, y), each added through AddItem.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Load(string data)
     {

@@ -20,17 +20,16 @@ namespace TMPro
 
     public struct TMP_CharacterInfo
     {
-        public char character;
         /// <summary>Index of the character in the source text.</summary>
         public int index;
         public bool isVisible;
         /// <summary>Left edge of the glyph, in the text's local space; the others are y positions.</summary>
-        public float origin, baseLine, ascender, descender, pointSize;
+        public float origin, ascender, descender, pointSize;
     }
 
     public class TMP_TextInfo
     {
-        public int characterCount, lineCount;
+        public int characterCount;
         public TMP_CharacterInfo[] characterInfo = Array.Empty<TMP_CharacterInfo>();
     }
 
@@ -106,8 +105,8 @@ namespace TMPro
                 {
                     var character = new TMP_CharacterInfo
                     {
-                        character = content[column], index = index, isVisible = !char.IsWhiteSpace(content[column]),
-                        origin = left + column * advance, baseLine = baseLine, pointSize = m_fontSize,
+                        index = index, isVisible = !char.IsWhiteSpace(content[column]),
+                        origin = left + column * advance, pointSize = m_fontSize,
                         ascender = baseLine + m_fontSize * Ascent, descender = baseLine - m_fontSize * Descent
                     };
                     characters.Add(character);
@@ -118,7 +117,7 @@ namespace TMPro
                     maxY = Math.Max(maxY, character.ascender);
                 }
             }
-            textInfo = new TMP_TextInfo { characterCount = characters.Count, lineCount = lines.Length, characterInfo = characters.ToArray() };
+            textInfo = new TMP_TextInfo { characterCount = characters.Count, characterInfo = characters.ToArray() };
             textBounds = minX > maxX ? new Bounds(Vector3.zero, Vector3.zero)
                 : new Bounds(new Vector3((minX + maxX) / 2f, (minY + maxY) / 2f), new Vector3(maxX - minX, maxY - minY));
         }

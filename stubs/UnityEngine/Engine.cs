@@ -55,7 +55,7 @@ namespace UnityEngine
         }
     }
 
-    public enum KeyCode { None, Tab, Return, Escape, Space, LeftShift, RightShift }
+    public enum KeyCode { None, Tab, Escape, LeftShift, RightShift }
 
     /// <summary>Keys and mouse buttons are set by the host and read in the next frame.</summary>
     public static class Input
@@ -121,7 +121,6 @@ namespace UnityEngine
         }
 
         public void SetPixels(Color[] colors) => m_pixels = (Color[])colors.Clone();
-        public Color[] GetPixels() => (Color[])m_pixels.Clone();
         public Color GetPixel(int x, int y) => m_pixels[y * width + x];
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }

@@ -71,7 +71,6 @@ namespace UnityEngine.EventSystems
         public int clickCount { get; set; }
         public int pointerId { get; set; }
         public bool eligibleForClick { get; set; }
-        public Vector2 position { get; set; }
     }
 
     public class EventSystem : UIBehaviour

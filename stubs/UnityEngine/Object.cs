@@ -52,10 +52,7 @@ namespace UnityEngine
                 GameObject copy = Cloning.Clone(component.gameObject, parent);
                 return (T)(Object)copy.m_components[component.gameObject.m_components.IndexOf(component)];
             }
-            var clone = (T)Activator.CreateInstance(original.GetType(), true);
-            Cloning.CopyFields(original, clone, new Dictionary<Object, Object>());
-            clone.name = original.name + "(Clone)";
-            return clone;
+            throw new NotSupportedException("Only GameObjects and components are copied.");
         }
     }
 
@@ -67,8 +64,6 @@ namespace UnityEngine
         /// <summary>The last activeInHierarchy state that Awake, OnEnable and OnDisable were sent for.</summary>
         [NonSerialized] internal bool m_activeState;
         internal bool m_activeSelf = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] components)
         {
@@ -86,7 +81,6 @@ namespace UnityEngine
         internal GameObject(bool detached) { }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => m_activeSelf && (m_transform.m_parent is null || m_transform.m_parent.gameObject.activeInHierarchy);
 
@@ -109,7 +103,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => m_components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => m_components.FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponents<T>() => m_components.OfType<T>().ToArray();
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -166,7 +159,6 @@ namespace UnityEngine
         public Transform transform => m_gameObject.transform;
         public override string name { get => m_gameObject.name; set => m_gameObject.name = value; }
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentInParent<T>(includeInactive);
