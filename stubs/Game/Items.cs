@@ -105,12 +105,7 @@ public class Inventory
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool AddItem(ItemDrop.ItemData item)
-    {
-        if (Room(item) < item.m_stack) return false;
-        Place(item);
-        return true;
-    }
+    public bool AddItem(ItemDrop.ItemData item) => AddCreated(item) != null;
 
     /// <summary>A copy into one slot: an empty one, or a stack of the same kind with room.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
