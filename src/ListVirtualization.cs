@@ -44,10 +44,11 @@ internal readonly struct VisibleRows
         float offset, float viewportHeight, int overscan)
     {
         if (total <= 0 || rowHeight <= 0f) return new VisibleRows(0, 0);
-        // Rows needed: ceil(viewport / row), at least 1, plus overscan on both sides, capped at
-        // the total. A 200 viewport with rows of 30 and overscan 2 needs 7 + 4 = 11.
+        // Rows needed: ceil((viewport + the part of the first row scrolled past) / row), at least
+        // 1, plus overscan on both sides, capped at the total. A 200 viewport with rows of 30 and
+        // overscan 2 needs 7 + 4 = 11.
         int visible = Math.Min(total, Math.Max(1,
-            (int)Math.Ceiling(Math.Max(0f, viewportHeight) / rowHeight))
+            (int)Math.Ceiling((Math.Max(0f, viewportHeight) + Math.Max(0f, offset) % rowHeight) / rowHeight))
             + overscan * 2);
         // First row is floor(offset / row) minus overscan, pulled back so the window never runs
         // past the end. At offset 95 that is 3 - 2 = 1.

@@ -16,8 +16,9 @@ namespace VanillaChestItemCategory
         {
             if (total <= 0 || rowHeight <= 0f)
                 return new VisibleRows(0, 0);
-            // Rows that fit the viewport are rounded up, so a partly shown row is counted.
-            var visible = (int)Math.Ceiling(Math.Max(0f, viewportHeight) / rowHeight);
+            // Rows the viewport reaches from the first row's top are rounded up, so a partly shown
+            // row at either edge is counted.
+            var visible = (int)Math.Ceiling((Math.Max(0f, viewportHeight) + Math.Max(0f, offset) % rowHeight) / rowHeight);
             // At least one row plus overscan above and below, but never more than total.
             var count = Math.Min(total, Math.Max(1, visible) + overscan * 2);
             // first is clamped so first+count ≤ total, e.g. total 50, count 14 gives at most 36.

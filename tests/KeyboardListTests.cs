@@ -137,7 +137,8 @@ public class ListRuleTests
         Assert.Equal((0, 0), Window(VisibleRows.Calculate(5, 0f, 0f, 200f, 2)));
         Assert.Equal((0, 11), Window(VisibleRows.Calculate(50, 30f, -40f, 200f, 2)));
         Assert.Equal((1, 11), Window(VisibleRows.Calculate(50, 30f, 95f, 200f, 2)));
-        Assert.Equal((39, 11), Window(VisibleRows.Calculate(50, 30f, 5000f, 200f, 2)));
+        Assert.Equal((38, 12), Window(VisibleRows.Calculate(50, 30f, 5000f, 200f, 2)));
+        Assert.Equal((0, 4), Window(VisibleRows.Calculate(50, 30f, 15f, 90f, 0)));
         Assert.Equal((0, 5), Window(VisibleRows.Calculate(50, 30f, 0f, 0f, 2)));
         Assert.Equal((0, 3), Window(VisibleRows.Calculate(3, 30f, 60f, 200f, 2)));
     }
