@@ -160,7 +160,7 @@ internal static class HudHoverFilterIcon {
   }
 
   static void Detach() {
-    if (label != null) TMPro_EventManager.TEXT_CHANGED_EVENT.Remove(OnTextChanged);
+    if (label is not null) TMPro_EventManager.TEXT_CHANGED_EVENT.Remove(OnTextChanged);
     if (icon) UnityEngine.Object.Destroy(icon.gameObject);
     label = null;
     icon = null;
