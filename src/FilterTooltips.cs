@@ -23,7 +23,7 @@ namespace VanillaChestItemCategory
         private static Canvas canvas;
         private static readonly Vector3[] Corners = new Vector3[4];
         private static Vector3 originalPosition;
-        private static bool positioned, originalActive, hidden;
+        private static bool positioned, originalActive, toggled;
         internal static void Set(UITooltip tooltip, string text)
         {
             var filter = tooltip.GetComponent<FilterTooltip>() ?? tooltip.gameObject.AddComponent<FilterTooltip>();
@@ -59,7 +59,7 @@ namespace VanillaChestItemCategory
             var active = filter ? header : originalActive;
             if (topic && topic.activeSelf != active) topic.SetActive(active);
             // Records whether the topic was toggled, so Reset restores it only in that case.
-            hidden = active != originalActive;
+            toggled = active != originalActive;
         }
     /// <summary>
     /// Example: cursor (500,300), offsets (10,20), scale 2, top-left (400,250) gives (120,10). The
@@ -87,9 +87,9 @@ namespace VanillaChestItemCategory
         }
         internal static void Reset()
         {
-            if (topic && hidden) topic.SetActive(originalActive);
+            if (topic && toggled) topic.SetActive(originalActive);
             RestorePosition();
-            topic = null; display = null; panel = null; canvas = null; hidden = false;
+            topic = null; display = null; panel = null; canvas = null; toggled = false;
         }
     }
 

@@ -34,8 +34,8 @@ namespace VanillaChestItemCategory
             button.interactable = true;
             button.navigation = new Navigation { mode = Navigation.Mode.Automatic };
             // Hides the cloned labels, because FilterIconGraphic draws the icon.
-            foreach (var texture in gameObject.GetComponentsInChildren<TMP_Text>(true))
-                texture.gameObject.SetActive(false);
+            foreach (var label in gameObject.GetComponentsInChildren<TMP_Text>(true))
+                label.gameObject.SetActive(false);
             var size = UiTheme.Current.headerButtonSize;
             var transform = (RectTransform)gameObject.transform;
             // With a left-edge pivot, localPosition places the button's left side at the point set

@@ -13,15 +13,15 @@ namespace VanillaChestItemCategory;
 /// </summary>
 internal sealed class PickerControls {
   internal readonly UnityEngine.UI.Button Template;
-  internal readonly TMP_Text Font;
+  internal readonly TMP_Text FontSource;
   internal readonly UITooltip TooltipStyle;
   internal readonly Scrollbar ScrollbarStyle;
   UiTheme T => UiTheme.Current;
   readonly SettingsUiStyle settings = new();
 
-  internal PickerControls(UnityEngine.UI.Button template, TMP_Text font, UITooltip tooltipStyle, Scrollbar scrollbarStyle) {
+  internal PickerControls(UnityEngine.UI.Button template, TMP_Text fontSource, UITooltip tooltipStyle, Scrollbar scrollbarStyle) {
     Template = template;
-    Font = font;
+    FontSource = fontSource;
     TooltipStyle = tooltipStyle;
     ScrollbarStyle = scrollbarStyle;
   }
@@ -70,9 +70,9 @@ internal sealed class PickerControls {
     // Kept inactive while font, size and text are set, then enabled.
     node.gameObject.SetActive(false);
     var label = node.gameObject.AddComponent<TextMeshProUGUI>();
-    label.font = Font.font;
-    label.fontSharedMaterial = Font.fontSharedMaterial;
-    label.color = Font.color;
+    label.font = FontSource.font;
+    label.fontSharedMaterial = FontSource.fontSharedMaterial;
+    label.color = FontSource.color;
     label.fontSize = size;
     label.text = text;
     label.raycastTarget = false;
@@ -172,7 +172,7 @@ internal sealed class PickerControls {
     node.sizeDelta = Vector2.one * (size > 0 ? side * T.scrollArrowIconRatio : T.listIconSize);
     var glyph = node.gameObject.AddComponent<PickerGlyph>();
     glyph.Kind = kind;
-    glyph.color = Font.color;
+    glyph.color = FontSource.color;
     glyph.raycastTarget = false;
     Tooltip(button.gameObject, tooltip);
     return button;

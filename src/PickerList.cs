@@ -138,8 +138,8 @@ internal sealed class PickerListView
                 ? ui.ScrollbarStyle.targetGraphic as Image
                 : null);
         // Make the handle's resting contrast explicit.
-        handleImage.color = new Color(ui.Font.color.r, ui.Font.color.g,
-            ui.Font.color.b, T.scrollHandleOpacity);
+        handleImage.color = new Color(ui.FontSource.color.r, ui.FontSource.color.g,
+            ui.FontSource.color.b, T.scrollHandleOpacity);
         scrollbar.handleRect = handle;
         scrollbar.targetGraphic = handleImage;
         scrollbar.direction = Scrollbar.Direction.BottomToTop;
@@ -325,7 +325,7 @@ internal sealed class PickerListView
         // Reads Index when the click happens, so a reused row acts on the item it currently shows.
         button.onClick.AddListener(() => ClickIndex(button.Index));
         Outline selectionOutline = rect.gameObject.AddComponent<Outline>();
-        selectionOutline.effectColor = ui.Font.color;
+        selectionOutline.effectColor = ui.FontSource.color;
         selectionOutline.effectDistance = Vector2.one * T.selectionOutline;
         selectionOutline.useGraphicAlpha = false;
         selectionOutline.enabled = false;

@@ -44,19 +44,19 @@ namespace VanillaChestItemCategory
             var enabled = zdo.GetBool(EnabledKey, false);
             var a = version == 1 ? zdo.GetString(ItemAKey, "") : "";
             var b = version == 1 ? zdo.GetString(ItemBKey, "") : "";
-            var c = version == 1 ? "" : zdo.GetString(ItemsKey, "");
+            var items = version == 1 ? "" : zdo.GetString(ItemsKey, "");
             // The cached filter is reused only while every raw value matches, so a change to any
             // key rebuilds it.
             var cached = Cache.GetValue(zdo, CreateCache);
-            if (cached.Value != null && cached.Version == version && cached.Enabled == enabled && cached.A == a && cached.B == b && cached.Items == c) return cached.Value;
+            if (cached.Value != null && cached.Version == version && cached.Enabled == enabled && cached.A == a && cached.B == b && cached.Items == items) return cached.Value;
             // If Items cannot be decoded, the result is an empty id list instead of an error.
-            string[] ids = version == 1 ? new[] { a, b } : StorageFilter.TryDecode(c, out var current) ? current : Array.Empty<string>();
+            string[] ids = version == 1 ? new[] { a, b } : StorageFilter.TryDecode(items, out var current) ? current : Array.Empty<string>();
             cached.Value = new StorageFilter(enabled, ids, version);
             cached.Version = version;
             cached.Enabled = enabled;
             cached.A = a;
             cached.B = b;
-            cached.Items = c;
+            cached.Items = items;
             return cached.Value;
         }
 
