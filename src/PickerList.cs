@@ -167,8 +167,7 @@ internal sealed class PickerListView
         // so the scrollbar range matches all items, not only the pooled rows.
         content.sizeDelta = new Vector2(0f, items.Count * T.listRowHeight);
         if (resetScroll) content.anchoredPosition = Vector2.zero;
-        bool none = items.Count == 0;
-        empty.gameObject.SetActive(none);
+        empty.gameObject.SetActive(items.Count == 0);
         RefreshVisible();
     }
 

@@ -75,8 +75,7 @@ internal sealed class PickerModel
         // chest, so no id appears twice.
         var result = chestItems.Where(item => Matches(item.Id, item.Name, item.Category)).ToList();
         var chestIds = new HashSet<string>(chestItems.Select(item => item.Id), StringComparer.Ordinal);
-        var catalogItems = catalog.Where(item => !chestIds.Contains(item.Id) && Matches(item.Id, item.Name, item.Category)).ToList();
-        result.AddRange(catalogItems);
+        result.AddRange(catalog.Where(item => !chestIds.Contains(item.Id) && Matches(item.Id, item.Name, item.Category)));
         return result;
     }
 

@@ -170,7 +170,7 @@ namespace VanillaChestItemCategory
             // The first two ids are also written to the version 1 slots.
             zdo.Set(ItemAKey, ids.ElementAtOrDefault(0) ?? "");
             zdo.Set(ItemBKey, ids.ElementAtOrDefault(1) ?? "");
-            zdo.Set(VersionKey, 2);
+            zdo.Set(VersionKey, StorageFilter.CurrentVersion);
             // An empty list disables the filter.
             zdo.Set(EnabledKey, ids.Length > 0);
             return true;
@@ -186,7 +186,7 @@ namespace VanillaChestItemCategory
             if (!container || !player || !CheckAccess(container, player.GetPlayerID()) || Vector3.Distance(container.transform.position, player.transform.position) > range) return false;
             if (!container.m_checkGuardStone) return true;
             var protectedArea = false;
-            foreach (var area in (System.Collections.Generic.List<PrivateArea>)AllWards.GetValue(null))
+            foreach (var area in (List<PrivateArea>)AllWards.GetValue(null))
             {
                 if (!area || !WardEnabled(area) || !WardInside(area, container.transform.position, 0)) continue;
                 protectedArea = true;

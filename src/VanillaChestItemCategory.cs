@@ -29,7 +29,7 @@ namespace VanillaChestItemCategory
         void Awake()
         {
             Log = Logger; Enabled = Config.Bind("General", "Enabled", true, "Enable storage item filters on this peer."); ShowFilterButton = Config.Bind("Interface", "ShowFilterButton", true, "Show the filter button for supported storage."); FilterRadiusIntegrationEnabled=Config.Bind("Compatibility", "FilterRadiusIntegrationEnabled", true, "Enable destination priorities and empty filtered chests in supported nearby sorters. Admission remains enforced."); ShowUndiscoveredItems = Config.Bind("Interface", "ShowUndiscoveredItems", false, "Show undiscovered inventory items. Does not reveal internal objects."); BlockManualInvalidItems=Config.Bind("Compatibility", "BlockManualInvalidItems", true, "Reject incompatible manual drops. Disable only for a conflicting inventory UI. Automatic admission stays enabled.");
-            UiTheme.Load(); harmony=new Harmony(Guid); harmony.PatchAll(typeof(Plugin).Assembly); Logger.LogInfo("ChestItemFilter 1.0.0 loaded. Install on all participating peers and server.");
+            UiTheme.Load(); harmony=new Harmony(Guid); harmony.PatchAll(typeof(Plugin).Assembly); Logger.LogInfo("ChestItemFilter " + Version + " loaded. Install on all participating peers and server.");
         }
         void LateUpdate() { StorageFilterUi.Tick(); HudHoverFilterIcon.Flush(); } void OnDestroy() { StorageFilterUi.Dispose(); HudHoverFilterIcon.Dispose(); StorageFilterPersistence.Dispose(); harmony?.UnpatchSelf(); }
     }
